@@ -102,7 +102,7 @@ namespace CommerceBuilder.Payments.Providers.AnetApiSchema
 
 	public enum customerTypeEnum { individual, business }
 
-	public enum bankAccountTypeEnum { checking }
+	public enum bankAccountTypeEnum { checking, savings, businessChecking }
 
 	public enum echeckTypeEnum { WEB }
 
@@ -317,6 +317,7 @@ namespace CommerceBuilder.Payments.Providers.AnetApiSchema
 	public class createCustomerProfileTransactionRequest : ANetApiRequest
 	{
 		public profileTransactionType transaction = new profileTransactionType();
+		public string extraOptions;
 	}
 
 	public class createCustomerProfileTransactionResponse : ANetApiResponse<createCustomerProfileTransactionResponse>

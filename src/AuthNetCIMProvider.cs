@@ -338,6 +338,7 @@ namespace CommerceBuilder.Payments.Providers.AuthorizeNetCIM
 			createRequest.transactionRequest.amount = captureRequest.Amount;
 			createRequest.transactionRequest.amountSpecified = true;
 			createRequest.transactionRequest.transactionSettings.Add(new CommerceBuilder.Payments.Providers.AnetApiSchema.settingType() { settingName = "duplicateWindow", settingValue = "0" });
+			if (this.UseTestRequest) createRequest.transactionRequest.transactionSettings.Add(new CommerceBuilder.Payments.Providers.AnetApiSchema.settingType() { settingName = "testRequest", settingValue = "true" });
 			string requestData = StripEmptyElements(createRequest.Serialize(Encoding.UTF8));
 
 			//debug
@@ -414,12 +415,10 @@ namespace CommerceBuilder.Payments.Providers.AuthorizeNetCIM
 		public override Transaction DoRefund(RefundTransactionRequest creditRequest)
 		{
 			Payment payment = creditRequest.Payment;
-			// Order is read before the payment null check, so a null payment throws
-			// NullReferenceException rather than ArgumentNullException.
-			Order order = payment.Order;
 			Dictionary<string, string> debugReplacements = new Dictionary<string, string>();
 			//make sure there is enough information supplied for a refund
 			if (null == payment) throw new ArgumentNullException("creditRequest.Payment");
+			Order order = payment.Order;
 			Transaction captureTransaction = creditRequest.CaptureTransaction;
 			if (null == captureTransaction) throw new ArgumentNullException("refundRequest.AuthorizeTransaction");
 			createTransactionRequest createRequest = new createTransactionRequest();
@@ -502,6 +501,7 @@ namespace CommerceBuilder.Payments.Providers.AuthorizeNetCIM
 			}
 
 			createRequest.transactionRequest.transactionSettings.Add(new CommerceBuilder.Payments.Providers.AnetApiSchema.settingType() { settingName = "duplicateWindow", settingValue = "0" });
+			if (this.UseTestRequest) createRequest.transactionRequest.transactionSettings.Add(new CommerceBuilder.Payments.Providers.AnetApiSchema.settingType() { settingName = "testRequest", settingValue = "true" });
 			string requestData = StripEmptyElements(createRequest.Serialize(Encoding.UTF8));
 
 			//debug
@@ -577,10 +577,9 @@ namespace CommerceBuilder.Payments.Providers.AuthorizeNetCIM
 		{
 			Dictionary<string, string> debugReplacements = new Dictionary<string, string>();
 			Payment payment = voidRequest.Payment;
-			// As with refunds, a null payment fails here before the null check.
-			Order order = payment.Order;
 			//make sure there is enough information supplied for a void
 			if (null == payment) throw new ArgumentNullException("creditRequest.Payment");
+			Order order = payment.Order;
 			Transaction authTransaction = voidRequest.AuthorizeTransaction;
 			if (null == authTransaction) throw new ArgumentNullException("voidRequest.AuthorizeTransaction");
 			createTransactionRequest createRequest = new createTransactionRequest();
@@ -591,6 +590,7 @@ namespace CommerceBuilder.Payments.Providers.AuthorizeNetCIM
 			createRequest.transactionRequest.amountSpecified = true;
 			createRequest.transactionRequest.refTransId = authTransaction.ProviderTransactionId;
 			createRequest.transactionRequest.transactionSettings.Add(new CommerceBuilder.Payments.Providers.AnetApiSchema.settingType() { settingName = "duplicateWindow", settingValue = "0" });
+			if (this.UseTestRequest) createRequest.transactionRequest.transactionSettings.Add(new CommerceBuilder.Payments.Providers.AnetApiSchema.settingType() { settingName = "testRequest", settingValue = "true" });
 			string requestData = StripEmptyElements(createRequest.Serialize(Encoding.UTF8));
 
 			//debug
@@ -1149,13 +1149,13 @@ namespace CommerceBuilder.Payments.Providers.AuthorizeNetCIM
 							// the full number.
 							profileData.AccountNumber = creditCard.cardNumber;
 							profileData.InstrumentType = GetInstrumentType(creditCard.cardType);
-							// Splits the masked expiration on '-'; a value without exactly two
-							// parts leaves month and year unset.
+							// Splits the expiration, year-month as it was sent, on '-'; a value without
+							// exactly two parts leaves month and year unset.
 							string[] expirationStrings = creditCard.expirationDate.Split(new char[] { '-' });
 							if ((null != expirationStrings) && (2 == expirationStrings.Length))
 							{
-								profileData.ExpirationMonth = expirationStrings[0];
-								profileData.ExpirationYear = expirationStrings[1];
+								profileData.ExpirationYear = expirationStrings[0];
+								profileData.ExpirationMonth = expirationStrings[1];
 							}
 						}
 						responseHandle.PaymentInstrumentData = profileData;
@@ -1579,6 +1579,7 @@ namespace CommerceBuilder.Payments.Providers.AuthorizeNetCIM
 			transaction.customerProfileId = customerProfileId;
 			transaction.customerPaymentProfileId = paymentProfileId;
 			cimRequest.transaction.Item = transaction;
+			if (this.UseTestRequest) cimRequest.extraOptions = "x_test_request=TRUE";
 			string requestData = StripEmptyElements(cimRequest.Serialize(Encoding.UTF8));
 			if (this.UseDebugMode)
 			{
@@ -1707,14 +1708,11 @@ namespace CommerceBuilder.Payments.Providers.AuthorizeNetCIM
 			createRequest.merchantAuthentication = GetMerchantAuth(debugReplacements);
 			transactionRequestType transactionRequest = createRequest.transactionRequest;
 			bool isCheckPayment = IsCheckPayment(payment);
-			// E-check payments leave transactionType unset.
-			if (!isCheckPayment)
-			{
-				bool authCaptureMode = UseAuthCapture || authorizeRequest.Capture;
-				//set initial or authorize card
-				string requestTypeString = authCaptureMode ? "authCaptureTransaction" : "authOnlyTransaction";
-				transactionRequest.transactionType = requestTypeString;
-			}
+			// E-check payments are always sent as auth-capture.
+			bool authCaptureMode = isCheckPayment || UseAuthCapture || authorizeRequest.Capture;
+			//set initial or authorize card
+			string requestTypeString = authCaptureMode ? "authCaptureTransaction" : "authOnlyTransaction";
+			transactionRequest.transactionType = requestTypeString;
 			transactionRequest.amount = authorizeRequest.Amount;
 			transactionRequest.amountSpecified = true;
 
@@ -1802,6 +1800,7 @@ namespace CommerceBuilder.Payments.Providers.AuthorizeNetCIM
 
 			//Set the response type
 			transactionRequest.transactionSettings.Add(new CommerceBuilder.Payments.Providers.AnetApiSchema.settingType() { settingName = "duplicateWindow", settingValue = "0" });
+			if (this.UseTestRequest) transactionRequest.transactionSettings.Add(new CommerceBuilder.Payments.Providers.AnetApiSchema.settingType() { settingName = "testRequest", settingValue = "true" });
 			string requestData = StripEmptyElements(createRequest.Serialize(Encoding.UTF8));
 
 			//debug
@@ -2068,13 +2067,19 @@ namespace CommerceBuilder.Payments.Providers.AuthorizeNetCIM
 							debugReplacements.Add(accountNumber, this.MakeReferenceNumber(accountNumber));
 						}
 						string accountType = profileData.AccountType;
-						// accountType defaults to CHECKING here, but the bank account below is
-						// always sent as checking whatever this value holds.
+						// accountType defaults to CHECKING; CHECKING, SAVINGS and BUSINESSCHECKING are
+						// accepted in any case, any other value throws.
 						if (string.IsNullOrEmpty(accountType)) accountType = "CHECKING";
 						string bankName = profileData.BankName;
 						string accountName = profileData.AccountHolder;
 						bankAccountType bankAccount = new bankAccountType();
-						bankAccount.accountType = bankAccountTypeEnum.checking;
+						switch (accountType.ToUpperInvariant())
+						{
+							case "CHECKING": bankAccount.accountType = bankAccountTypeEnum.checking; break;
+							case "SAVINGS": bankAccount.accountType = bankAccountTypeEnum.savings; break;
+							case "BUSINESSCHECKING": bankAccount.accountType = bankAccountTypeEnum.businessChecking; break;
+							default: throw new Exception("The requested bank account type is not supported: " + accountType);
+						}
 						bankAccount.accountNumber = accountNumber;
 						bankAccount.routingNumber = routingNumber;
 						bankAccount.nameOnAccount = accountName;
