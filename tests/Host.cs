@@ -1,6 +1,7 @@
 using System;
 using Xunit;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -77,6 +78,17 @@ static class Host
 	{
 		User user = new User { Id = Interlocked.Increment(ref lastUserId), LoweredEmail = "shopper@example.com" };
 		return provider.DoCreateCustomerProfile(new CreateCustomerProfileRequest { User = user, CreatePaymentProfile = card != null, PaymentInstrumentData = card });
+	}
+
+	/// <summary>
+	/// Runs the action and returns what it added to the provider's debug log.
+	/// </summary>
+	public static string Logged(Action action)
+	{
+		string log = PaymentProviderBase.GetLogFile("Authorize.NET CIM");
+		long start = File.Exists(log) ? new FileInfo(log).Length : 0;
+		action();
+		return File.ReadAllText(log).Substring((int)start);
 	}
 
 	public static Payment ProfilePayment(decimal amount, CreateCustomerProfileResponse customer)

@@ -1,4 +1,3 @@
-using System.IO;
 using CommerceBuilder.Orders;
 using CommerceBuilder.Payments;
 using CommerceBuilder.Payments.Providers.AuthorizeNetCIM;
@@ -137,10 +136,7 @@ public class JobTests
 	[Fact]
 	public void DebugLogMasksCardNumbersAndCredentials()
 	{
-		string log = PaymentProviderBase.GetLogFile("Authorize.NET CIM");
-		long start = File.Exists(log) ? new FileInfo(log).Length : 0;
-		Host.Provider(debug: true).Authorize(Host.Payment(5m, Host.Visa));
-		string written = File.ReadAllText(log).Substring((int)start);
+		string written = Host.Logged(() => Host.Provider(debug: true).Authorize(Host.Payment(5m, Host.Visa)));
 		Assert.Contains("<cardNumber>xxxxxxxxxxxx1111</cardNumber>", written);
 		Assert.Contains("createTransactionResponse", written);
 		Assert.DoesNotContain("4111111111111111", written);

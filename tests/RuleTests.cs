@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using CommerceBuilder.Payments;
 using CommerceBuilder.Payments.Providers.AuthorizeNetCIM;
 using Xunit;
@@ -138,10 +137,9 @@ public class RuleTests
 	[Fact]
 	public void SendsTheBankAccountTypeGiven()
 	{
-		string log = PaymentProviderBase.GetLogFile("Authorize.NET CIM");
-		long start = File.Exists(log) ? new FileInfo(log).Length : 0;
-		Transaction sale = Host.Provider(debug: true).Authorize(Host.Payment(10m, Host.Check + "&AccountType=Savings", PaymentInstrumentType.ElectronicCheck));
+		Transaction sale = null;
+		string written = Host.Logged(() => sale = Host.Provider(debug: true).Authorize(Host.Payment(10m, Host.Check + "&AccountType=Savings", PaymentInstrumentType.ElectronicCheck)));
 		Assert.Equal(TransactionStatus.Successful, sale.TransactionStatus);
-		Assert.Contains("<accountType>savings</accountType>", File.ReadAllText(log).Substring((int)start));
+		Assert.Contains("<accountType>savings</accountType>", written);
 	}
 }
