@@ -361,11 +361,15 @@ namespace AnetGateway
 				}
 				if (stored != null) charge.Account = "XXXX" + stored.LastFour;
 			}
-			if (test) charge.TransId = "0";
+			if (test)
+			{
+				charge.TransId = "0";
+				charge.Text = "(TESTMODE) " + charge.Text;
+			}
 			XElement transactionResponse = E("transactionResponse",
 				E("responseCode", charge.ResponseCode), E("authCode", charge.AuthCode), E("avsResultCode", charge.Avs), E("cvvResultCode", charge.Cvv),
 				E("cavvResultCode", ""), E("transId", charge.TransId), E("testRequest", test ? "1" : "0"), E("accountNumber", charge.Account), E("accountType", charge.CardType),
-				E("messages", E("message", E("code", charge.ReasonCode), E("description", (test ? "(TESTMODE) " : "") + charge.Text))));
+				E("messages", E("message", E("code", charge.ReasonCode), E("description", charge.Text))));
 			if (charge.ResponseCode != "1") throw new Fault("E00027", "The transaction was unsuccessful.", false, transactionResponse);
 			return new object[] { transactionResponse };
 		}
