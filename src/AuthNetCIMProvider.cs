@@ -488,8 +488,8 @@ namespace CommerceBuilder.Payments.Providers.AuthorizeNetCIM
 					{
 						creditCardType creditCard = new creditCardType();
 						creditCard.cardNumber = creditRequest.CardNumber;
-						// Expiration is sent as month-year, in the order the request supplies.
-						creditCard.expirationDate = string.Format("{0}-{1}", creditRequest.ExpirationMonth, creditRequest.ExpirationYear);
+						// Expiration is sent as year-month, as the gateway expects.
+						creditCard.expirationDate = string.Format("{0}-{1}", creditRequest.ExpirationYear, creditRequest.ExpirationMonth);
 						createRequest.transactionRequest.payment.Item = creditCard;
 						//mask card number for debug
 						if (this.UseDebugMode) debugReplacements.Add(creditCard.cardNumber, this.MakeReferenceNumber(creditCard.cardNumber));
@@ -1480,8 +1480,9 @@ namespace CommerceBuilder.Payments.Providers.AuthorizeNetCIM
 			cimRequest.merchantAuthentication = GetMerchantAuth(debugReplacements);
 			cimRequest.customerProfileId = validateProfileRequest.CustomerProfileId;
 			cimRequest.customerPaymentProfileId = validateProfileRequest.PaymentProfileId;
-			// The card code is sent for validation and is not added to the debug masks.
+			// The card code is sent for validation and masked in debug logs when present.
 			cimRequest.cardCode = validateProfileRequest.CardCode;
+			if (this.UseDebugMode && !string.IsNullOrEmpty(cimRequest.cardCode)) debugReplacements.Add(cimRequest.cardCode, "xxx");
 			string requestData = StripEmptyElements(cimRequest.Serialize(Encoding.UTF8));
 
 			//debug

@@ -128,7 +128,8 @@ public class JobTests
 		UpdatePaymentProfileRequest update = new UpdatePaymentProfileRequest { CustomerProfileId = customerId, PaymentProfileId = created.PaymentProfileId, PaymentInstrumentData = Host.Card("378282246310005", PaymentInstrumentType.AmericanExpress) };
 		Assert.True(provider.DoUpdatePaymentProfile(update).Successful);
 		Assert.Equal(PaymentInstrumentType.AmericanExpress, provider.DoGetPaymentProfile(get).PaymentInstrumentData.InstrumentType);
-		Assert.True(provider.DoValidatePaymentProfile(new ValidatePaymentProfileRequest { CustomerProfileId = customerId, PaymentProfileId = created.PaymentProfileId, CardCode = "1234" }).Successful);
+		string validated = Host.Logged(() => Assert.True(Host.Provider(debug: true).DoValidatePaymentProfile(new ValidatePaymentProfileRequest { CustomerProfileId = customerId, PaymentProfileId = created.PaymentProfileId, CardCode = "9876" }).Successful));
+		Assert.Contains("<cardCode>xxx</cardCode>", validated);
 		Assert.True(provider.DoDeletePaymentProfile(new DeletePaymentProfileRequest { CustomerProfileId = customerId, PaymentProfileId = created.PaymentProfileId }).Successful);
 		Assert.Equal("E00040", provider.DoGetPaymentProfile(get).ResponseCode);
 	}
