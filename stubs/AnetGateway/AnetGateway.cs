@@ -19,8 +19,6 @@ namespace AnetGateway
 	public class AnetGatewayServer : IDisposable
 	{
 		static readonly XNamespace Ns = "AnetApi/xml/v1/schema/AnetApiSchema.xsd";
-		// A card expiration is year-month, as the XML API documents it, or MMYY.
-		static readonly string[] ExpirationFormats = { "yyyy-M", "MMyy" };
 
 		// Each element's children in the order the schema requires (a choice's options are listed in a row).
 		static readonly Dictionary<string, string[]> ChildOrder = @"
@@ -236,7 +234,7 @@ namespace AnetGateway
 				string number = Need(card, "cardNumber").Value;
 				if (!Luhn(number)) return new[] { "3", "6", "The credit card number is invalid." };
 				DateTime expiration;
-				if (!DateTime.TryParseExact(Need(card, "expirationDate").Value, ExpirationFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out expiration)) return new[] { "3", "7", "Credit card expiration date is invalid." };
+				if (!Expiration(card, out expiration)) return new[] { "3", "7", "Credit card expiration date is invalid." };
 				if (expiration < new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1)) return new[] { "3", "8", "The credit card has expired." };
 				cardCode = cardCode ?? V(card, "cardCode");
 				if (cardCode != null && !Regex.IsMatch(cardCode, @"^\d{3,4}$")) return new[] { "3", "78", "The Card Code (CVV2/CVC2/CID) is invalid." };
@@ -244,6 +242,14 @@ namespace AnetGateway
 			else if (!Regex.IsMatch(V(Need(payment, "bankAccount"), "routingNumber") ?? string.Empty, @"^\d{9}$")) return new[] { "3", "9", "The ABA code is invalid" };
 			if (V(billTo, "zip") == "46282") return new[] { "2", "2", "This transaction has been declined." };
 			return null;
+		}
+
+		/// <summary>
+		/// Reads a card's expiration: year-month, as the XML API documents it, or MMYY.
+		/// </summary>
+		static bool Expiration(XElement card, out DateTime expiration)
+		{
+			return DateTime.TryParseExact(Need(card, "expirationDate").Value, new[] { "yyyy-M", "MMyy" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out expiration);
 		}
 
 		static bool Luhn(string number)
@@ -342,7 +348,7 @@ namespace AnetGateway
 					XElement card = transactionRequest.Element(Ns + "payment")?.Element(Ns + "creditCard");
 					string number = V(card, "cardNumber");
 					if (stored.Captured == 0 || stored.Credit || number != null && !number.EndsWith(stored.LastFour)) refusal = new[] { "54", "The referenced transaction does not meet the criteria for issuing a credit." };
-					else if (card != null && !DateTime.TryParseExact(Need(card, "expirationDate").Value, ExpirationFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime _)) refusal = new[] { "7", "Credit card expiration date is invalid." };
+					else if (card != null && !Expiration(card, out DateTime _)) refusal = new[] { "7", "Credit card expiration date is invalid." };
 					else if (stored.Refunded + amount > stored.Captured) refusal = new[] { "55", "The sum of credits against the referenced transaction would exceed the original debit amount." };
 					else if (!test)
 					{
