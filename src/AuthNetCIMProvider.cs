@@ -282,7 +282,6 @@ namespace CommerceBuilder.Payments.Providers.AuthorizeNetCIM
 			if (null == payment) throw new ArgumentNullException("request.Payment");
 			Order order = payment.Order;
 			if (order == null) throw new ArgumentNullException("request.Payment.Order");
-			User user = order.User;
 			// Orders paid with a saved payment profile are charged through the vault profile;
 			// otherwise the raw card or check data is sent.
 			if (null != payment.PaymentProfile)
@@ -303,7 +302,6 @@ namespace CommerceBuilder.Payments.Providers.AuthorizeNetCIM
 			if (null == payment) throw new ArgumentNullException("request.Payment");
 			Order order = payment.Order;
 			if (order == null) throw new ArgumentNullException("request.Payment.Order");
-			User user = order.User;
 			Subscription subscription = authorizeNextRequest.Subscription;
 			// Subscription and its payment profile must be non-null; the recurring charge always
 			// uses the profile saved on the subscription.
@@ -579,7 +577,6 @@ namespace CommerceBuilder.Payments.Providers.AuthorizeNetCIM
 			Payment payment = voidRequest.Payment;
 			//make sure there is enough information supplied for a void
 			if (null == payment) throw new ArgumentNullException("creditRequest.Payment");
-			Order order = payment.Order;
 			Transaction authTransaction = voidRequest.AuthorizeTransaction;
 			if (null == authTransaction) throw new ArgumentNullException("voidRequest.AuthorizeTransaction");
 			createTransactionRequest createRequest = new createTransactionRequest();
@@ -1561,7 +1558,6 @@ namespace CommerceBuilder.Payments.Providers.AuthorizeNetCIM
 		{
 			Payment payment = authorizeRequest.Payment;
 			Order order = payment.Order;
-			User user = order.User;
 			Dictionary<string, string> debugReplacements = new Dictionary<string, string>();
 			createCustomerProfileTransactionRequest cimRequest = new createCustomerProfileTransactionRequest();
 			cimRequest.merchantAuthentication = GetMerchantAuth(debugReplacements);
@@ -1697,7 +1693,6 @@ namespace CommerceBuilder.Payments.Providers.AuthorizeNetCIM
 			//create the payment data object
 			Payment payment = authorizeRequest.Payment;
 			Order order = payment.Order;
-			User user = order.User;
 			AccountDataDictionary paymentData = new AccountDataDictionary(payment.AccountData);
 			// Builds the instrument data from the payment's account data; PaymentMethod must not
 			// be null here.
