@@ -194,8 +194,7 @@ namespace CommerceBuilder.Payments.Providers.AuthorizeNetCIM
 		{
 			if (cs != null)
 			{
-				string resourceUrl = cs.GetWebResourceUrl(this.GetType(), "CommerceBuilder.Payments.Providers.AuthorizeNetCIM.Logo.gif");
-				return resourceUrl;
+				return cs.GetWebResourceUrl(this.GetType(), "CommerceBuilder.Payments.Providers.AuthorizeNetCIM.Logo.gif");
 			}
 			return string.Empty;
 		}
@@ -246,7 +245,7 @@ namespace CommerceBuilder.Payments.Providers.AuthorizeNetCIM
 			//create template context
 			Hashtable values = new Hashtable();
 			AssemblyName assemblyName = this.GetType().Assembly.GetName();
-			string assemblyInfo = assemblyName.Name.ToString() + "&nbsp;(v" + assemblyName.Version.ToString() + ")";
+			string assemblyInfo = assemblyName.Name + "&nbsp;(v" + assemblyName.Version.ToString() + ")";
 			values.Add("idBase", IdBase);
 			values.Add("assemblyInfo", assemblyInfo);
 			values.Add("StoreIdentifier", this.StoreIdentifier);
@@ -1721,8 +1720,7 @@ namespace CommerceBuilder.Payments.Providers.AuthorizeNetCIM
 			}
 			catch (Exception ex)
 			{
-				requestTransaction = Transaction.CreateErrorTransaction(this.PaymentGatewayId, authorizeRequest, "E", ex.Message);
-				return requestTransaction;
+				return Transaction.CreateErrorTransaction(this.PaymentGatewayId, authorizeRequest, "E", ex.Message);
 			}
 			//Set the order information
 			transactionRequest.order.invoiceNumber = order.OrderNumber.ToString();
@@ -1852,19 +1850,15 @@ namespace CommerceBuilder.Payments.Providers.AuthorizeNetCIM
 			if (messagesTypeResultCode.Ok == response.messages.resultCode)
 			{
 				int responseType = AlwaysConvert.ToInt(response.transactionResponse.responseCode);
-                string authCode = response.transactionResponse.authCode;
-                string avsResultCode = response.transactionResponse.avsResultCode;
-                string cvvResultCode = response.transactionResponse.cvvResultCode;
-				string tranId = response.transactionResponse.transId;
-                requestTransaction.AuthorizationCode = authCode;
-                requestTransaction.AVSResultCode = avsResultCode;
-                requestTransaction.CVVResultCode = cvvResultCode;
+                requestTransaction.AuthorizationCode = response.transactionResponse.authCode;
+                requestTransaction.AVSResultCode = response.transactionResponse.avsResultCode;
+                requestTransaction.CVVResultCode = response.transactionResponse.cvvResultCode;
                 // AVS codes P and B are both reported to the store as U.
                 if (requestTransaction.AVSResultCode.Equals("P") || requestTransaction.AVSResultCode.Equals("B")) requestTransaction.AVSResultCode = "U";
 				// An empty CVV result is recorded as X so the stored transaction always carries a
 				// CVV code.
 				if (string.IsNullOrEmpty(requestTransaction.CVVResultCode)) requestTransaction.CVVResultCode = "X";
-				requestTransaction.ProviderTransactionId = tranId;
+				requestTransaction.ProviderTransactionId = response.transactionResponse.transId;
 				// The transaction response code is read as an integer: 1 is recorded as
 				// successful, 4 as pending, and anything else, including an unparsable value, as
 				// failed.
@@ -2111,8 +2105,7 @@ namespace CommerceBuilder.Payments.Providers.AuthorizeNetCIM
 			// trimmed, map to business.
 			if (string.IsNullOrEmpty(customerType)) return customerTypeEnum.individual;
 			customerType = customerType.ToLower().Trim();
-			customerTypeEnum retVal = "b".Equals(customerType) || "business".Equals(customerType) ? customerTypeEnum.business : customerTypeEnum.individual;
-			return retVal;
+			return "b".Equals(customerType) || "business".Equals(customerType) ? customerTypeEnum.business : customerTypeEnum.individual;
 		}
 
 		/// <summary>
