@@ -210,7 +210,7 @@ namespace CommerceBuilder.Payments.Providers.AuthorizeNetCIM
 			if (ConfigurationData.ContainsKey("StoreIdentifier")) this.StoreIdentifier = ConfigurationData["StoreIdentifier"];
 			if (ConfigurationData.ContainsKey("MerchantLogin")) this.MerchantLogin = ConfigurationData["MerchantLogin"];
 			if (ConfigurationData.ContainsKey("TransactionKey")) this.TransactionKey = ConfigurationData["TransactionKey"];
-			// A missing or unparsable UseAuthCapture value defaults to true.
+			// An unparsable UseAuthCapture value defaults to true; a missing one leaves it as it is.
 			if (ConfigurationData.ContainsKey("UseAuthCapture")) this.UseAuthCapture = AlwaysConvert.ToBool(ConfigurationData["UseAuthCapture"], true);
 			// An unparsable GatewayMode converts to the integer AlwaysConvert.ToInt returns for
 			// bad input and is cast without range checks.
