@@ -258,8 +258,8 @@ namespace CommerceBuilder.Payments.Providers.AuthorizeNetCIM
 			values.Add("XmlApiTestUrl", this.XmlApiTestUrl);
 			//generate the html
 			string templateData = string.Empty;
-			System.Reflection.Assembly thisExe = System.Reflection.Assembly.GetExecutingAssembly();
-			using (System.IO.Stream file = thisExe.GetManifestResourceStream("CommerceBuilder.Payments.Providers.AuthorizeNetCIM.ConfigForm.html"))
+			System.Reflection.Assembly thisAssembly = System.Reflection.Assembly.GetExecutingAssembly();
+			using (System.IO.Stream file = thisAssembly.GetManifestResourceStream("CommerceBuilder.Payments.Providers.AuthorizeNetCIM.ConfigForm.html"))
 			{
 				using (System.IO.StreamReader tr = new System.IO.StreamReader(file))
 				{
